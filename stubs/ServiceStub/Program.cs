@@ -15,9 +15,9 @@ namespace ServiceStub {
 
         public static void Main()
         {
-            Console.WriteLine("ServiceStub: serving SmartphoneSleepPipe");
             using (NamedPipeServerStream pipe = new NamedPipeServerStream("SmartphoneSleepPipe", PipeDirection.InOut, 1))
             {
+                Console.WriteLine("ServiceStub: serving SmartphoneSleepPipe");
                 BinaryReader reader = new BinaryReader(pipe, Encoding.UTF8, true);
                 BinaryWriter writer = new BinaryWriter(pipe, Encoding.UTF8, true);
                 while (true)
