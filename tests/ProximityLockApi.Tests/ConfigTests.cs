@@ -32,18 +32,26 @@ namespace ProximityLockApi.Tests {
             Stub = Process.Start(info);
             Stub.OutputDataReceived += (sender, e) => { lock (Output) { Output.AppendLine(e.Data); } };
             Stub.BeginOutputReadLine();
-            while (!OutputHas("serving"))
-            {
-                Thread.Sleep(50);
-            }
+            Assert.True(OutputHas("serving"));
         }
 
+        /// <summary>
+        /// Waits up to five seconds for the text, as the stub's output arrives asynchronously.
+        /// </summary>
         public bool OutputHas(String text)
         {
-            lock (Output)
+            for (int tries = 0; tries < 100; tries++)
             {
-                return Output.ToString().Contains(text);
+                lock (Output)
+                {
+                    if (Output.ToString().Contains(text))
+                    {
+                        return true;
+                    }
+                }
+                Thread.Sleep(50);
             }
+            return false;
         }
 
         public void Stop()
