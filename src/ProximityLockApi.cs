@@ -170,10 +170,9 @@ namespace ProximityLockApi {
             MAIN.    DataStateMutex.WaitOne();
             try
             {
-                // OpenSubKey returns null for a missing subkey, so a missing intermediate key
-                // throws NullReferenceException here. That exception is caught below and the
-                // method returns false.
-                rg = Registry.LocalMachine.OpenSubKey("Software").OpenSubKey("CalviVel").OpenSubKey("Green");
+                // The key is opened by its full path, so no intermediate key handle is left
+                // open. A missing key gives null and the method returns false.
+                rg = Registry.LocalMachine.OpenSubKey("Software\\CalviVel\\Green");
                 if(rg != null)
                 {         
                     Object dwm = rg.GetValue(ValueName);
@@ -237,7 +236,7 @@ namespace ProximityLockApi {
             MAIN.    DataStateMutex.WaitOne();
             try
             {
-                rg = Registry.LocalMachine.OpenSubKey("Software").OpenSubKey("CalviVel").OpenSubKey("Green");
+                rg = Registry.LocalMachine.OpenSubKey("Software\\CalviVel\\Green");
             
                 if(rg != null )
                 {
