@@ -599,11 +599,11 @@ namespace ProximityLockApi {
 
             for(int offset = 5; offset >= 0 ; offset--) 
             {  
-                Byte    mac1byte = (Byte)(mac >>(offset*8) & (UInt64)0xFF);
+                Byte    mac1byte = (Byte)(mac >>(offset*8) & 0xFF);
                 result += mac1byte.ToString("X2");
                 if(offset != 0 )
                 {
-                    result += mac1byte.ToString(":");
+                    result += ":";
                 }  
             }
             return result;
