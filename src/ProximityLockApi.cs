@@ -736,14 +736,14 @@ namespace ProximityLockApi {
         void
         ParseNameAndMacStrFromBTDeviceCaption(String caption, ref String name, ref String macstr)
         {
-            int openBracketPos = caption.IndexOf("]", 0);
+            int closeBracketPos = caption.IndexOf("]", 0);
             // If no ']' is found past index 1, the caption is taken as a plain name and macstr is
             // set to empty.
-            if(openBracketPos > 1)
+            if(closeBracketPos > 1)
             {
                 int start = 1;
-                macstr = caption.Substring((start),(openBracketPos-start));
-                name = caption.Substring(openBracketPos+1).Trim();
+                macstr = caption.Substring(start, closeBracketPos-start);
+                name = caption.Substring(closeBracketPos+1).Trim();
                 return;
             }
             macstr="";
