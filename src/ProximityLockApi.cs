@@ -40,7 +40,7 @@ namespace ProximityLockApi {
             String resp = "";
             // Tells the service to stop polling before the pipes are closed below. Only the reply
             // is logged; the result does not change the shutdown.
-            IPC.SendPipeMessage("SmartphoneSleepPipe", "POLL:no\r\n", ref resp);
+            IPC.SendPipeMessage(IPC.ServicePipeName, "POLL:no\r\n", ref resp);
             DEBUG.DEBUG_OUT(101, DbgHdr + "[ProximityLockApi-Dispose] KSPS RESPONSE[no more POLLs]: " + resp + "\n");
 
             // Close our IPC streams
@@ -681,7 +681,7 @@ namespace ProximityLockApi {
                 BluetoothDevice knownBTDevice = new BluetoothDevice(devInfo);
                 String mac_Address = BTAddressToString(devInfo.Address);
 
-                DEBUG.    DEBUG_OUT(101, "[PL] Found BT Device: MAC = " + mac_Address + "\n");
+                DEBUG.    DEBUG_OUT(101, MAIN.DbgHdr + " Found BT Device: MAC = " + mac_Address + "\n");
 
                 // An already known MAC is replaced with fresh data but does not count as found.
                 if(devDict.ContainsKey(mac_Address))              
