@@ -501,7 +501,7 @@ namespace ProximityLockApi {
                    }
         }
 
-        [StructLayout(System.Runtime.InteropServices.LayoutKind.Sequential, CharSet = System.Runtime.InteropServices.CharSet.Unicode)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
         public struct BLUETOOTH_DEVICE_INFO
         {
             public UInt32 dwSize;           // size, in bytes, of this data structure
@@ -581,7 +581,7 @@ namespace ProximityLockApi {
         [DllImport("irprops.cpl", SetLastError = true)]
         private static extern IntPtr BluetoothFindFirstDevice(ref BLUETOOTH_DEVICE_SEARCH_PARAMS searchParams, ref BLUETOOTH_DEVICE_INFO deviceInfo);
 
-        [DllImport("Irprops.cpl", SetLastError = true)]
+        [DllImport("irprops.cpl", SetLastError = true)]
         static extern bool BluetoothFindNextDevice(IntPtr hFind, ref BLUETOOTH_DEVICE_INFO pbtdi);
 
         [DllImport("irprops.cpl", SetLastError = true)]
