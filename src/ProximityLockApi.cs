@@ -175,12 +175,12 @@ namespace ProximityLockApi {
                 rg = Registry.LocalMachine.OpenSubKey("Software\\CalviVel\\Green");
                 if(rg != null)
                 {         
-                    Object dwm = rg.GetValue(ValueName);
-                    if(dwm != null)
+                    Object dword = rg.GetValue(ValueName);
+                    if(dword != null)
                     {
                         // The stored value is converted through Int32 before it is widened to
                         // UInt64.
-                        result = (UInt64)Convert.ToInt32(dwm);
+                        result = (UInt64)Convert.ToInt32(dword);
                         string descriptorString = string.Format("GetRegistrySAPParameterDWORDValue: Get {0} ({1}), under key: {2}", 
                                                                 ValueName,
                                                                 result,
